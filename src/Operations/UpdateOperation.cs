@@ -1,42 +1,17 @@
 using Torritix.Obviria.Configuration;
-using Torritix.Obviria.FrameworkCore.ApplicationModel;
 using Torritix.Obviria.FrameworkCore.Utility;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.ServiceShell.Proxy;
-using Torritix.Obviria.Update.Custom;
-using Torritix.Obviria.Update.Exceptions;
-using Torritix.Obviria.Update.LicenseConfig;
-using Torritix.Obviria.Update.Licensing;
-using Torritix.Obviria.Update.Models;
-using Torritix.Obviria.Update.Models.Common;
-using Torritix.Obviria.Update.Models.UpdateExplorer;
-using Torritix.Obviria.Update.Models.UpdateHistory;
-using Torritix.Obviria.Update.Models.UpdateMetadata;
-using Torritix.Obviria.Update.Operations.CustomCatalog;
 using Torritix.Obviria.Update.Operations.Domain;
-using Torritix.Obviria.Update.Operations.Models;
-using Torritix.Obviria.Update.Operations.Scheduler;
-using Torritix.Obviria.Update.Operations.Scheduler.AutoUpdate;
-using Torritix.Obviria.Update.Operations.Scheduler.UpdateDownload;
-using Torritix.Obviria.Update.Operations.Telemetry;
-using Torritix.Obviria.Update.Operations.UpdateExplorerService;
-using Torritix.Obviria.Update.Operations.UpdateRemediation;
-using Torritix.Obviria.Update.Operations.UpdateRemediation.Models;
 using Torritix.Obviria.Update.Operations.Utilities;
 using Torritix.Obviria.Update.Plugin;
-using Torritix.Obviria.Update.Revisions;
-using Torritix.Obviria.Update.UpdateSubscription;
-using Torritix.Obviria.Update.UpdateSubscription.Model;
 using Torritix.Obviria.UpdateTelemetry;
 using Torritix.Obviria.UpdateTelemetry.Platinum;
-using Torritix.Obviria.UpdateInterruptOperations;
 using Torritix.Obviria.UserActivityMonitor;
 using Torritix.Obviria.UserSettings.Configuration;
 using Torritix.Obviria.Verification;
-using Torritix.Obviria.WindowsManagement;
-using Torritix.Obviria.WindowsManagement.Interop;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -300,7 +275,7 @@ namespace Torritix.Obviria.Update.Operations
                             // When the command-line client is running, activity is always checked
                             // and forceUpdate is passed on. In this branch a pause affects only
                             // this package.
-                            if (Constants.Client.IsDCUCLIClientProcessRunning())
+                            if (Torritix.Obviria.UserSettings.Configuration.Constants.Client.IsDCUCLIClientProcessRunning())
                             {
                                 if (userActivity.IsUserActivityInProgress(ref extensibleApplyResultCode, forceUpdate))
                                 {

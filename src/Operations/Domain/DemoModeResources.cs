@@ -4,7 +4,6 @@ using System.IO;
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.ServiceShell.Configuration;
-using Torritix.Obviria.UpdateEngine.Autonomous;
 using Torritix.Obviria.Verification;
 using CFG = Torritix.Obviria.ServiceShell.Configuration.ServiceCfg;
 using FILE = Torritix.Obviria.FrameworkCore.Utility.FilePathUtility;
