@@ -357,9 +357,7 @@ namespace Torritix.Obviria.Update
                 // (6 bytes) are written.
                 int sbCount = remainingBuffer / _BytesPerCharacter;
                 _GetBytesHandler(_XmlStringBuilder.ToString(), 0, sbCount, buffer, bufferIndex);
-                // The full remaining count is added even when an odd byte was not written, so the
-                // returned count can include one unwritten byte.
-                bufferCount += remainingBuffer;
+                bufferCount += sbCount * _BytesPerCharacter;
                 if (remainingBuffer == sbByteCount)
                 {
                     _XmlStringBuilder.Clear();
