@@ -102,6 +102,7 @@ namespace Torritix.Obviria.Update.Tests
                 Assert.Throws<ServiceBusyException>(() => _Container.Start(NewScan()));
                 Guid id = _Container.Start(NewScan(), isScheduledOperation: true);
                 Assert.IsType<ExtendedApplicableUpdatesData>(_Container.GetResult(id));
+                WaitUntilEnded();
             }
             finally
             {

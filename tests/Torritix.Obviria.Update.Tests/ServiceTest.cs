@@ -64,6 +64,7 @@ namespace Torritix.Obviria.Update.Tests
             TempPath = Directory.CreateTempSubdirectory("obviria-test").FullName;
             Set("TempPath", TempPath);
             Monitor.ScheduledAction = false;
+            Monitor.ProgressCompleted = false;
             Monitor.CurrentServiceState = ServiceStateMonitor.ServiceStates.Ready;
             ApplicabilityCachesManager.GetCacheInstance(CacheCatalogType.Pdk).SetData(null);
         }
@@ -141,7 +142,7 @@ namespace Torritix.Obviria.Update.Tests
         }
 
         /// <summary>
-        /// Runs the operation through the container and waits until the service is ready again.
+        /// Runs the operation through the container and waits until the container has ended it.
         /// </summary>
         internal static OperationResult Run(Operation operation, OperationContainer container = null)
         {
@@ -153,7 +154,8 @@ namespace Torritix.Obviria.Update.Tests
 
         protected static void WaitUntilEnded()
         {
-            Assert.True(SpinWait.SpinUntil(() => Monitor.CurrentServiceState != ServiceStateMonitor.ServiceStates.Busy, 10000));
+            Assert.True(SpinWait.SpinUntil(() => Monitor.ProgressCompleted, 10000));
+            Monitor.ProgressCompleted = false;
         }
 
         public void Dispose()

@@ -18,6 +18,7 @@ namespace Torritix.Obviria.Update.Tests
             try
             {
                 Assert.Equal(0, Update.Main(new[] { "ClientApp", "1.0" }));
+                WaitUntilEnded();
             }
             finally
             {
