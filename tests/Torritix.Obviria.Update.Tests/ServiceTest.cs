@@ -142,12 +142,15 @@ namespace Torritix.Obviria.Update.Tests
         }
 
         /// <summary>
-        /// Runs the operation through the container and waits until the container has ended it.
+        /// Runs the operation through the container and waits until it and the container have ended it.
         /// </summary>
         internal static OperationResult Run(Operation operation, OperationContainer container = null)
         {
             container ??= new OperationContainer();
+            ManualResetEventSlim completed = new ManualResetEventSlim();
+            operation.Completed += (sender, e) => completed.Set();
             OperationResult result = container.GetResult(container.Start(operation));
+            Assert.True(completed.Wait(10000));
             WaitUntilEnded();
             return result;
         }
