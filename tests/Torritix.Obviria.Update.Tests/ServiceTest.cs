@@ -159,6 +159,8 @@ namespace Torritix.Obviria.Update.Tests
         {
             Assert.True(SpinWait.SpinUntil(() => Monitor.ProgressCompleted, 10000));
             Monitor.ProgressCompleted = false;
+            Monitor.CreateSynchronizedView();
+            Monitor.CloseSynchronizedView();
         }
 
         public void Dispose()
