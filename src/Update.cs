@@ -45,6 +45,7 @@ namespace Torritix.Obviria.Update
 
             Guid lastOperationId = Guid.Empty;
             Guid lastScanId = Guid.Empty;
+            Uri lastCatalogUri = null;
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -63,13 +64,13 @@ namespace Torritix.Obviria.Update
                     switch (words[0])
                     {
                         case "scan":
-                            Uri catalogUri = arguments.Length > 0 ? new Uri(Path.GetFullPath(arguments[0])) : null;
-                            answer = lastOperationId = lastScanId = container.Start(new GetPdkUpdates(new UpdatesScanRequest(client, "GetPdkUpdates", catalogUri, extendedParameters), globalPluginManager), isScheduledOperation: isScheduledOperation);
+                            lastCatalogUri = arguments.Length > 0 ? new Uri(Path.GetFullPath(arguments[0])) : null;
+                            answer = lastOperationId = lastScanId = container.Start(new GetPdkUpdates(new UpdatesScanRequest(client, "GetPdkUpdates", lastCatalogUri, extendedParameters), globalPluginManager), isScheduledOperation: isScheduledOperation);
                             break;
                         case "download":
                         case "apply":
                             ExtendedApplicableUpdatesData lastScan = (ExtendedApplicableUpdatesData)container.GetResult(lastScanId);
-                            UpdatesApplyRequest request = new UpdatesApplyRequest(client, words[0] == "apply" ? "ApplyUpdates" : "DownloadUpdates", null, extendedParameters, lastScan.UpdatePackages);
+                            UpdatesApplyRequest request = new UpdatesApplyRequest(client, words[0] == "apply" ? "ApplyUpdates" : "DownloadUpdates", lastCatalogUri, extendedParameters, lastScan.UpdatePackages);
                             Operation operation = words[0] == "apply" ? new ApplyUpdateOperation(request, globalPluginManager) : new DownloadOperation(request, globalPluginManager);
                             answer = lastOperationId = container.Start(operation, isScheduledOperation: isScheduledOperation);
                             break;

@@ -10,20 +10,25 @@ namespace Torritix.Obviria.UserSettings.Configuration
 {
     /// <summary>
     /// The user's settings. While a cache exists, a read goes to the newest one, which keeps the
-    /// value each setting had when it was first read under that cache.
+    /// values the settings had when it was made.
     /// </summary>
     public static class Settings
     {
         private static readonly List<KeyValuePair<string, Dictionary<string, object>>> _Caches = new List<KeyValuePair<string, Dictionary<string, object>>>();
 
         /// <summary>
-        /// Starts a cache under iid. User-based settings are the machine's here.
+        /// Snapshots the settings' current values under iid. User-based settings are the
+        /// machine's here.
         /// </summary>
         public static void CreateCache(bool userBased, string iid)
         {
             lock (_Caches)
             {
                 _Caches.Add(new KeyValuePair<string, Dictionary<string, object>>(iid, new Dictionary<string, object>()));
+                // The first read of each setting puts its current value in the new cache.
+                _ = General.UserConsent;
+                _ = General.TelemetryHoldingDirectory;
+                _ = General.LocalBlockedSWB;
             }
         }
 

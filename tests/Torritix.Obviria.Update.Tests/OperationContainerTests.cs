@@ -120,12 +120,11 @@ namespace Torritix.Obviria.Update.Tests
         }
 
         [Fact]
-        public void AnOperationReadsTheSettingsItFirstSaw()
+        public void AnOperationReadsTheSettingsAsTheyWereWhenItStarted()
         {
             Set("UserConsent", "false");
             WhileScanRuns(running =>
             {
-                Assert.False(Settings.General.UserConsent);
                 Set("UserConsent", "true");
                 Assert.False(Settings.General.UserConsent);
             });
