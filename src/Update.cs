@@ -64,8 +64,9 @@ namespace Torritix.Obviria.Update
                     switch (words[0])
                     {
                         case "scan":
-                            lastCatalogUri = arguments.Length > 0 ? new Uri(Path.GetFullPath(arguments[0])) : null;
-                            answer = lastOperationId = lastScanId = container.Start(new GetPdkUpdates(new UpdatesScanRequest(client, "GetPdkUpdates", lastCatalogUri, extendedParameters), globalPluginManager), isScheduledOperation: isScheduledOperation);
+                            Uri catalogUri = arguments.Length > 0 ? new Uri(Path.GetFullPath(arguments[0])) : null;
+                            answer = lastOperationId = lastScanId = container.Start(new GetPdkUpdates(new UpdatesScanRequest(client, "GetPdkUpdates", catalogUri, extendedParameters), globalPluginManager), isScheduledOperation: isScheduledOperation);
+                            lastCatalogUri = catalogUri;
                             break;
                         case "download":
                         case "apply":
