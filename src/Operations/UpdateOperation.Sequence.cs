@@ -68,7 +68,8 @@ namespace Torritix.Obviria.Update.Operations
                     Description = group.Description,
                     PluginId = pluginHood.Plugin.UniqueID,
                     ComponentType = group.ComponentType,
-                    Category = group.Category
+                    Category = group.Category,
+                    IsRebootRequiredToContinue = group.IsRebootRequiredToContinue
                 }));
             }
 
@@ -92,16 +93,17 @@ namespace Torritix.Obviria.Update.Operations
         }
 
         /// <summary>
-        /// Installs the packages: those of the dependency order first, then those outside any
-        /// dependency. An installed update that needs a reboot sets the reboot-pending state. The
+        /// Installs the packages: those of the dependency order first, then every other package
+        /// that requires none, such as a BIOS update. An installed update that needs a reboot sets the reboot-pending state. The
         /// result carries a new scan.
         /// </summary>
         protected ExtendedUpdatesApplyResult ApplyUpdates(CancellationToken cancellationToken)
         {
-            List<TorritixUpdatePackageInfo> packages = GetDependencyUpdatesToInstall(_UpdateComponents)
+            Dictionary<TorritixUpdatePackageInfo, int> dependencyOrder = GetDependencyUpdatesToInstall(_UpdateComponents);
+            List<TorritixUpdatePackageInfo> packages = dependencyOrder
                 .OrderBy(update => update.Value)
                 .Select(update => update.Key)
-                .Concat(_UpdateComponents.Where(update => !update.HasDependency && !update.IsDependency))
+                .Concat(_UpdateComponents.Where(update => !update.HasDependency && !dependencyOrder.ContainsKey(update)))
                 .ToList();
             _CurrentPackage = 0;
             _TotalPackage = packages.Count;

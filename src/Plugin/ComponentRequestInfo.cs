@@ -37,6 +37,11 @@ namespace Torritix.Obviria.Update.Plugin
         public TorritixUpdateSeverity.Category Category { get; set; }
 
         /// <summary>
+        /// True when the updates that require this one must wait for a later run.
+        /// </summary>
+        public bool IsRebootRequiredToContinue { get; set; }
+
+        /// <summary>
         /// The UniqueIDs of the groups this one requires.
         /// </summary>
         public List<string> RequiredGroups { get; } = new List<string>();

@@ -39,7 +39,8 @@ namespace Torritix.Obviria.SamplePlugin
                     Name = (string)update.Attribute("Name"),
                     Description = (string)update.Attribute("Name"),
                     ComponentType = new ComponentType((string)update.Attribute("ComponentType")),
-                    Category = new TorritixUpdateSeverity.Category((string)update.Attribute("Category"))
+                    Category = new TorritixUpdateSeverity.Category((string)update.Attribute("Category")),
+                    IsRebootRequiredToContinue = (bool?)update.Attribute("RebootToContinue") == true
                 };
                 group.RequiredGroups.AddRange(((string)update.Attribute("Requires") ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries));
                 group.RequestItemList.Add(new ComponentRequestItemInfo

@@ -12,7 +12,7 @@ namespace Torritix.Obviria.Update.Tests
         [Fact]
         public void ScanListsOnePackagePerGroupWithItsDependencies()
         {
-            AddGroup("CHIP1");
+            AddGroup("CHIP1").IsRebootRequiredToContinue = true;
             AddGroup("AUDI2", requires: "CHIP1");
 
             ExtendedApplicableUpdatesData scan = Scan(Plugins());
@@ -22,6 +22,7 @@ namespace Torritix.Obviria.Update.Tests
             Assert.True(scan.UpdatePackages[0].IsDependency);
             Assert.Equal(new[] { "AUDI2" }, scan.UpdatePackages[0].Dependencies.RequiredBy);
             Assert.True(scan.UpdatePackages[1].HasDependency);
+            Assert.Equal(new[] { true, false }, scan.UpdatePackages.Select(package => package.IsRebootRequiredToContinue));
         }
 
         [Fact]
@@ -83,18 +84,19 @@ namespace Torritix.Obviria.Update.Tests
         }
 
         [Fact]
-        public void ApplyLeavesOutWhatDependsOnARootThatNeedsARebootToContinue()
+        public void ApplyLeavesForALaterRunWhatDependsOnABiosUpdateOrOnARootThatNeedsARebootToContinue()
         {
-            AddGroup("CHIP1");
+            AddGroup("CHIP1").IsRebootRequiredToContinue = true;
             AddGroup("AUDI2", requires: "CHIP1");
+            AddGroup("BIO31", "Bios");
+            AddGroup("NIC77", requires: "BIO31");
             PluginManager plugins = Plugins();
             var packages = ScanAndDownload(plugins);
-            packages[0].IsRebootRequiredToContinue = true;
 
             ExtendedUpdatesApplyResult apply = Apply(plugins, packages);
 
-            Assert.Equal(new[] { "CHIP1.bin" }, Plugin.Installed);
-            Assert.Equal("CHIP1", Assert.Single(apply.UpdateComponentApplyResultList).UpdatePackage.ReleaseId);
+            Assert.Equal(new[] { "CHIP1.bin", "BIO31.bin" }, Plugin.Installed);
+            Assert.Equal(new[] { "CHIP1", "BIO31" }, apply.UpdateComponentApplyResultList.Select(result => result.UpdatePackage.ReleaseId));
         }
 
         [Fact]
