@@ -94,8 +94,8 @@ namespace Torritix.Obviria.Update.Operations
 
         /// <summary>
         /// Installs the packages: those of the dependency order first, then every other package
-        /// that requires none, such as a BIOS update. An installed update that needs a reboot sets the reboot-pending state. The
-        /// result carries a new scan.
+        /// that requires none, such as a BIOS update. An installed update that needs a reboot sets
+        /// the reboot-pending state. The result carries a new scan.
         /// </summary>
         protected ExtendedUpdatesApplyResult ApplyUpdates(CancellationToken cancellationToken)
         {
