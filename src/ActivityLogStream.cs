@@ -1,6 +1,7 @@
 using Torritix.Obviria.FrameworkCore.Xml;
 using Torritix.Obviria.Logger;
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -205,9 +206,17 @@ namespace Torritix.Obviria.Update
             return Encoding.UTF8.GetBytes(s, charIndex, charCount, bytes, byteIndex);
         }
 
+        /// <summary>
+        /// Writes each UTF-16 code unit as it is, so a surrogate pair split between two reads
+        /// keeps both halves instead of becoming replacement characters.
+        /// </summary>
         private int GetBytesHandlerUTF16(string s, int charIndex, int charCount, byte[] bytes, int byteIndex)
         {
-            return Encoding.Unicode.GetBytes(s, charIndex, charCount, bytes, byteIndex);
+            for (int i = 0; i < charCount; i++)
+            {
+                BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(byteIndex + i * 2), s[charIndex + i]);
+            }
+            return charCount * 2;
         }
 
         /// <summary>
@@ -455,10 +464,17 @@ namespace Torritix.Obviria.Update
 
         /// <summary>
         /// Returns the next LogEntry element the filter accepts, skipping rejected ones. Returns
-        /// null when the LogEntries end element is reached.
+        /// null when the LogEntries end element is reached, or at once for an empty LogEntries
+        /// element, which has no end element.
         /// </summary>
         private string GetLogEntryElement()
         {
+            if (_XmlReader.IsEmptyElement && _XmlReader.Name == "LogEntries")
+            {
+                _ProcessingState = ProcessingState.LogEntriesElementStopNode;
+                return null;
+            }
+
             StringBuilder log = new StringBuilder();
             while (true)
             {
@@ -548,7 +564,7 @@ namespace Torritix.Obviria.Update
 
         private string GetLogEntriesElementStopNode()
         {
-            if ((_XmlReader.NodeType != XmlNodeType.EndElement) || (_XmlReader.Name != "LogEntries"))
+            if (((_XmlReader.NodeType != XmlNodeType.EndElement) && !_XmlReader.IsEmptyElement) || (_XmlReader.Name != "LogEntries"))
             {
                 throw new FileFormatException("'LogEntries' end node not found where expected in the activity log file");
             }

@@ -172,7 +172,7 @@ namespace Torritix.Obviria.Update
                     if (_GuidToOperation.TryGetValue(_CurrentOperationId, out Operation currentInstance) && !currentInstance.IsCompleted)
                     {
                         throw new ServiceBusyException(string.Format("Service is busy in operation {0} by {1}",
-                                              monitor.BusyCategory, operation.ApplicationIdentifier));
+                                              monitor.BusyCategory, currentInstance.ApplicationIdentifier));
                     }
 
                     //  Execute the Operation request, along with a continuation to Service Notifications
@@ -187,8 +187,8 @@ namespace Torritix.Obviria.Update
                     }
 
                     string busyInfo = string.Format("{0} = {1}, {2} = {3}, {4} = {5}, {6} = {7}",
-                                "Operation Name", operationName, "Owner", operation.ApplicationInfo.Name,
-                                "Application Version", operation.ApplicationInfo.Version, "Operation ID", operation.Id);
+                                "Operation Name", operationName, "Owner", operation.ApplicationInfo?.Name,
+                                "Application Version", operation.ApplicationInfo?.Version, "Operation ID", operation.Id);
                     // If not a chained and/or self update and not a scheduled op, then set busy state
                     if (!ServiceStateMonitor.IsSelfOrChainedUpdate(currentServiceState) && !monitor.ScheduledAction)
                     {
@@ -291,11 +291,9 @@ namespace Torritix.Obviria.Update
             finally
             {
                 // Runs in finally so the per-operation cache created in Start is removed even if
-                // the notification throws.
-                if (!monitor.ScheduledAction)
-                {
-                    Torritix.Obviria.UserSettings.Configuration.Settings.DeleteCache(operation.Id.ToString());
-                }
+                // the notification throws, and even if a scheduled action began meanwhile; a
+                // scheduled operation has no cache of its own to remove.
+                Torritix.Obviria.UserSettings.Configuration.Settings.DeleteCache(operation.Id.ToString());
 
                 monitor.CloseSynchronizedView(); 
             }

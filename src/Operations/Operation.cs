@@ -437,7 +437,7 @@ namespace Torritix.Obviria.Update.Operations
         private void SendOperationInterruptedTelemtryEvent(Operation operation)
         {
             //get TelemetryConsent
-            bool telemetryConsent = ApplicationInfo.TelemetryConsent ?? (bool)SQL.UserConsent;
+            bool telemetryConsent = ApplicationInfo?.TelemetryConsent ?? (bool)SQL.UserConsent;
 
             //get holding directory
             var telemetryHoldingDirectory = SQL.TelemetryHoldingDirectory;

@@ -80,15 +80,14 @@ namespace Torritix.Obviria.Update.Operations
                         this.GetDependencyUpdatesForCurrentRun(updatePkg, updatePackages, ref updatesForCurrentRun, ref counter);
                         if (updatesForCurrentRun != null && updatesForCurrentRun.Count > 0)
                         {
-                            // ToDictionary throws ArgumentException on a duplicate key, so this
-                            // merge holds only while no package already in updates, such as an
-                            // earlier root or a package reached from an earlier root, turns up
-                            // again in this run's set.
+                            // A package already reached from an earlier root, such as one that
+                            // requires two roots, keeps the later of its two install orders.
                             updates = updates
                                                 .Concat(updatesForCurrentRun)
+                                                .GroupBy(updateEntry => updateEntry.Key)
                                                 .ToDictionary(
                                                     updateEntry => updateEntry.Key,
-                                                    updateInstallOrder => updateInstallOrder.Value);
+                                                    updateInstallOrder => updateInstallOrder.Max(updateEntry => updateEntry.Value));
                         }
                     }
                 }
@@ -171,11 +170,6 @@ namespace Torritix.Obviria.Update.Operations
             List<System.Guid> installedPluginId = new List<System.Guid>();
             var localPluginCacheData = ApplicabilityCachesManager.GetCacheInstance(
                 CacheCatalogType.Pdk).GetData();
-            // item always holds the package being processed last, so the catch at the end reports
-            // a Failure against it. If a plugin fails before any package is taken, the result is
-            // credited to the previous plugin's package, or to this empty instance.
-            TorritixUpdatePackageInfo item = new TorritixUpdatePackageInfo();
-
             if (localPluginCacheData != null)
             {
                 // The local cache's plugins are appended after the global ones, so global hoods
@@ -184,6 +178,10 @@ namespace Torritix.Obviria.Update.Operations
                         globalPluginManager.PluginHoodList.Concat(localPluginCacheData.LocalPluginManager.PluginHoodList) : globalPluginManager.PluginHoodList;
                 foreach (var pluginHood in plugins)
                 {
+                    // item holds this plugin's package being processed last, so the catch at the
+                    // end reports a Failure against it. If the plugin fails before any of its
+                    // packages is taken, the result is credited to this empty instance.
+                    TorritixUpdatePackageInfo item = new TorritixUpdatePackageInfo();
                     try
                     {
                         // Once one package of a plugin has installed, any later hood with the same
@@ -409,7 +407,7 @@ namespace Torritix.Obviria.Update.Operations
         {
             // An explicit consent on the application takes precedence, and the general user
             // setting is used only when that consent is null.
-            bool isTelemetryEnabled = ApplicationInfo.TelemetryConsent ?? Settings.General.UserConsent;
+            bool isTelemetryEnabled = ApplicationInfo?.TelemetryConsent ?? Settings.General.UserConsent;
             string customCatalogUsed = isCustomCatalogUsed ? "Yes" : "No";
             string nMinusOneIndexCatalogUsed = isNMinusOneIndexCatalogUsed ? "Yes" : "No";
 

@@ -71,6 +71,15 @@ namespace Torritix.Obviria.Update.Tests
         }
 
         [Fact]
+        public void AnEmptyRootGivesAnEmptyRoot()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_LogPathName));
+            File.WriteAllText(_LogPathName, "<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<LogEntries />\r\n", Encoding.Unicode);
+
+            Assert.Equal("<?xml version=\"1.0\" encoding=\"utf-16\"?><LogEntries></LogEntries>", Read());
+        }
+
+        [Fact]
         public void AFileDeclaredAsUtf8IsRefused()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_LogPathName));

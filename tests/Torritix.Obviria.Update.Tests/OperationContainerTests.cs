@@ -112,6 +112,18 @@ namespace Torritix.Obviria.Update.Tests
         }
 
         [Fact]
+        public void OperationsWithoutApplicationInfoComplete()
+        {
+            AddGroup("CHIP1");
+            var packages = ((ExtendedApplicableUpdatesData)Run(new GetPdkUpdates(new UpdatesScanRequest(null, "GetPdkUpdates", null, null), _Plugins), _Container)).UpdatePackages;
+            Download(_Plugins, packages);
+
+            ExtendedUpdatesApplyResult apply = (ExtendedUpdatesApplyResult)Run(new ApplyUpdateOperation(new UpdatesApplyRequest(null, "ApplyUpdates", null, null, packages), _Plugins), _Container);
+
+            Assert.Equal(ExtensibleApplyResultCode.Successful, Assert.Single(apply.UpdateComponentApplyResultList).Code);
+        }
+
+        [Fact]
         public void TheLastHundredOperationsAreKept()
         {
             Guid first = Enumerable.Range(0, 101).Select(index => { Guid id = _Container.Start(NewScan()); _Container.GetResult(id); WaitUntilEnded(); return id; }).ToList()[0];

@@ -66,8 +66,9 @@ namespace Torritix.Obviria.Update.Tests
         [Fact]
         public void ApplyInstallsInDependencyOrderAndLeavesARebootPending()
         {
-            AddGroup("AUDI2", requires: "CHIP1");
+            AddGroup("AUDI2", requires: new[] { "CHIP1", "CHIP2" });
             AddGroup("CHIP1");
+            AddGroup("CHIP2");
             AddGroup("FIRM3", "Firmware");
             Plugin.RebootFiles.Add("FIRM3.bin");
             PluginManager plugins = Plugins();
@@ -76,7 +77,7 @@ namespace Torritix.Obviria.Update.Tests
 
             ExtendedUpdatesApplyResult apply = (ExtendedUpdatesApplyResult)Run(new Operations.ApplyUpdateOperation(new UpdatesApplyRequest(Client, "ApplyUpdates", null, null, packages), plugins), container);
 
-            Assert.Equal(new[] { "CHIP1.bin", "AUDI2.bin", "FIRM3.bin" }, Plugin.Installed);
+            Assert.Equal(new[] { "CHIP1.bin", "CHIP2.bin", "AUDI2.bin", "FIRM3.bin" }, Plugin.Installed);
             Assert.True(apply.IsRebootRequired);
             Assert.True(container.IsRebootRequired);
             Assert.Equal(ExtensibleApplyResultCode.SuccessfulRequiresReboot, apply.UpdateComponentApplyResultList.Last().Code);
