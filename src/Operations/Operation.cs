@@ -14,7 +14,7 @@ using Torritix.Obviria.ServiceShell.Proxy;
 using Torritix.Obviria.UpdateTelemetry;
 using Torritix.Obviria.UpdateTelemetry.Platinum;
 using Torritix.Obviria.UserSettings.Configuration;
-using SQL = Torritix.Obviria.UserSettings.Configuration.Settings.General;
+using GeneralSettings = Torritix.Obviria.UserSettings.Configuration.Settings.General;
 using static Torritix.Obviria.Configuration.ServiceStateMonitor;
 using STATE = Torritix.Obviria.Configuration.StateMonitorFactory;
 using Torritix.Obviria.UserActivityMonitor;
@@ -53,11 +53,11 @@ namespace Torritix.Obviria.Update.Operations
                 GetValues_PresentInside_ExtendedParameter(this, out bool HonorUserActivity, out bool AutoResume);
 
                 UserActivityType userActivityType = default;
-                bool isApplicationNameNull = (Torritix.Obviria.UserSettings.Configuration.Constants.Client.IsOneOfOurs(ApplicationName));
+                bool isOneOfOurs = Torritix.Obviria.UserSettings.Configuration.Constants.Client.IsOneOfOurs(ApplicationName);
                 // The user-activity check runs before HonorUserActivity is tested, so it is
                 // queried even when the flag is off. Suspension only happens when IsOneOfOurs
                 // returns false for the application name and both conditions hold.
-                if (!isApplicationNameNull && new UserActivity().IsUserActivityInProgress(ref userActivityType) && HonorUserActivity)
+                if (!isOneOfOurs && new UserActivity().IsUserActivityInProgress(ref userActivityType) && HonorUserActivity)
                 {
                     _Logger.Info(string.Format(" User Activity : {0} In Progress, the request by {1} for {2} is suspended", userActivityType, ApplicationName, operationRequest.InvocationName));
                     // The result must be set before the suspension is recorded, so a caller
@@ -78,9 +78,9 @@ namespace Torritix.Obviria.Update.Operations
             // synchronously on the thread that finished it.
             _Task.ContinueWith((task) =>
             {
-                // SendOperationInterruptedTelemtryEvent should be at top of the following 2 statements, 
+                // SendOperationInterruptedTelemetryEvent should be at top of the following 2 statements, 
                 // as checkon hardreboot and timeout happens in calback of telemetry
-                SendOperationInterruptedTelemtryEvent(this);
+                SendOperationInterruptedTelemetryEvent(this);
                 OnCompleted(task);
             }, TaskContinuationOptions.ExecuteSynchronously);
 
@@ -275,7 +275,7 @@ namespace Torritix.Obviria.Update.Operations
 
             // One result is produced per requested package, all with the same code. An empty
             // package list gives an empty download result.
-            updateComponentDownloadResultList.AddRange(UpdateComponents.Select(package => new UpdateComponentDownloadResult(extensibleDownloadResultCode, package)).ToList());
+            updateComponentDownloadResultList.AddRange(UpdateComponents.Select(package => new UpdateComponentDownloadResult(extensibleDownloadResultCode, package)));
 
             return new UpdatesDownloadResult(updateComponentDownloadResultList);
         }
@@ -293,10 +293,10 @@ namespace Torritix.Obviria.Update.Operations
 
             new UserActivity().IsUserActivityInProgress(ref extensibleApplyResultCode, false);
 
-            updateComponentApplyResultList.AddRange(UpdateComponents.Select(package => new ExtensibleUpdateComponentApplyResult(extensibleApplyResultCode, package)).ToList());
+            updateComponentApplyResultList.AddRange(UpdateComponents.Select(package => new ExtensibleUpdateComponentApplyResult(extensibleApplyResultCode, package)));
 
-            ExtendedApplicableUpdatesData ExtendedApplicableUpdatesData = ExtendedApplicableUpdatesData.CreateEmptyExtendedApplicableUpdatesData()
-                ;ExtendedApplicableUpdatesData.SetScanResultCode(ExtendedApplicableUpdatesData.ScanReturnCodes.UserActivity);
+            ExtendedApplicableUpdatesData ExtendedApplicableUpdatesData = ExtendedApplicableUpdatesData.CreateEmptyExtendedApplicableUpdatesData();
+            ExtendedApplicableUpdatesData.SetScanResultCode(ExtendedApplicableUpdatesData.ScanReturnCodes.UserActivity);
 
             // The apply result carries empty scan data marked UserActivity, so callers see the
             // suspension on both the apply and the scan side.
@@ -434,22 +434,22 @@ namespace Torritix.Obviria.Update.Operations
         /// This is called before completion handlers run. The scan reports only a user-activity
         /// suspension; download and apply report only a timeout or a reboot.
         /// </summary>
-        private void SendOperationInterruptedTelemtryEvent(Operation operation)
+        private void SendOperationInterruptedTelemetryEvent(Operation operation)
         {
             //get TelemetryConsent
-            bool telemetryConsent = ApplicationInfo?.TelemetryConsent ?? (bool)SQL.UserConsent;
+            bool telemetryConsent = ApplicationInfo?.TelemetryConsent ?? GeneralSettings.UserConsent;
 
             //get holding directory
-            var telemetryHoldingDirectory = SQL.TelemetryHoldingDirectory;
+            var telemetryHoldingDirectory = GeneralSettings.TelemetryHoldingDirectory;
 
             // get proxy
-            WebProxy webProxy = ProxySelector.GetAutoSelectedWebProxy(new Uri($"https://tm-sdk.platinumai.net"), null);
+            WebProxy webProxy = ProxySelector.GetAutoSelectedWebProxy(new Uri("https://tm-sdk.platinumai.net"), null);
 
             GetValues_PresentInside_ExtendedParameter(this, out bool IsScheduledAction, out string ActionInvoked);
 
             // The eventing object is disposed when the switch returns, after at most one event has
             // been sent.
-            using (PlatinumEventing obj = new PlatinumEventing(ApplicationName, ApplicationVersion, (string)telemetryHoldingDirectory, webProxy, telemetryConsent, 60))
+            using (PlatinumEventing platinumEventing = new PlatinumEventing(ApplicationName, ApplicationVersion, telemetryHoldingDirectory, webProxy, telemetryConsent, 60))
             {
                 switch (operation)
                 {
@@ -459,7 +459,7 @@ namespace Torritix.Obviria.Update.Operations
                             {
                                 // The activity type is read again at send time, so it may differ
                                 // from the one logged when the operation was suspended.
-                                obj.SendOperationInterruptedEvent(IsScheduledAction, ActionInvoked.ToString(),
+                                platinumEventing.SendOperationInterruptedEvent(IsScheduledAction, ActionInvoked,
                                 getPdkUpdates.InvocationName, new UserActivity().GetUserActivityTypeInProgress().ToString());
                             }
 
@@ -475,7 +475,7 @@ namespace Torritix.Obviria.Update.Operations
                             updateComponentDownloadResult.Code == DownloadResultCode.TorritixUpdateDownloadTimeout || updateComponentDownloadResult.Code == DownloadResultCode.SystemReboot)
                             is UpdateComponentDownloadResult interruptedDownloadResult)
                             {
-                                obj.SendOperationInterruptedEvent(IsScheduledAction, ActionInvoked.ToString(),
+                                platinumEventing.SendOperationInterruptedEvent(IsScheduledAction, ActionInvoked,
                                 downloadOperation.InvocationName, interruptedDownloadResult.Code.ToString());
                             }
                             return;
@@ -493,7 +493,7 @@ namespace Torritix.Obviria.Update.Operations
                                 is ExtensibleUpdateComponentApplyResult
                                     extensibleUpdateComponentApplyResult)
                             {
-                                obj.SendOperationInterruptedEvent(IsScheduledAction, ActionInvoked.ToString(),
+                                platinumEventing.SendOperationInterruptedEvent(IsScheduledAction, ActionInvoked,
                                     applyUpdateOperation.InvocationName,
                                     extensibleUpdateComponentApplyResult.Code.ToString());
                             }
