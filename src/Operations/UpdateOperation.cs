@@ -55,7 +55,6 @@ namespace Torritix.Obviria.Update.Operations
             var requiredUpdates = updatePackages
                                     .Where(update => update.HasDependency || update.IsDependency)
                                     .Where(update => (update.ComponentType != ComponentType.Bios))
-                                    .ToList()
                                     .Where(update => update.IsDependency)
                                     .Where(update => !update.HasDependency)
                                     .ToList();
@@ -167,7 +166,7 @@ namespace Torritix.Obviria.Update.Operations
                                                    CancellationToken cancellationToken)
         {
             List<ExtensibleUpdateComponentApplyResult> packageResults = new List<ExtensibleUpdateComponentApplyResult>();
-            List<System.Guid> installedPluginId = new List<System.Guid>();
+            List<Guid> installedPluginId = new List<Guid>();
             var localPluginCacheData = ApplicabilityCachesManager.GetCacheInstance(
                 CacheCatalogType.Pdk).GetData();
             if (localPluginCacheData != null)
@@ -322,7 +321,7 @@ namespace Torritix.Obviria.Update.Operations
                                 _Logger.ActivityNormal(ApplicationName, $"Installing {componentGroupInfo.RequestItemList.Count} files for Plugin update '{componentGroupInfo.Name}'");
 
                                 // Install the update if we are not in demo mode
-                                if ((ServiceCfg.DemoMode.IsEnabled) || ((bool)MiscSettings.Test.TestMode))
+                                if (ServiceCfg.DemoMode.IsEnabled || MiscSettings.Test.TestMode)
                                 {
                                     _Logger.Debug(string.Format("Demo Mode: Skipping installation of the {0} files for Plugin update '{1}' because we are in demo mode",
                                         componentGroupInfo.RequestItemList.Count, componentGroupInfo.Name));
@@ -487,7 +486,7 @@ namespace Torritix.Obviria.Update.Operations
                         update.ReleaseId,
                         (int)Enum.Parse(typeof(EventComponentType), 
                         update.ComponentType.Name), Convert.ToInt32(EventType.Success),
-                        Convert.ToInt32("0"));                    
+                        0);                    
                 }
             }
 
