@@ -18,7 +18,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
         private static readonly ILog Logger = LogManager.GetLogger(typeof(DemoModeResources));
 
-        private const string BiosAndDriverDupDemoFile = "DemoDupv2.exe";
+        private const string BiosAndFirmwareDupDemoFile = "DemoDupv2.exe";
         private const string DupDemoFile = "DemoDupv3.exe";
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// </summary>
         private static Dictionary<string, string> FileHashes => new Dictionary<string, string>
         {
-            {BiosAndDriverDupDemoFile, "C1FA27800F21450CC7F27FFFBF741E03564EBD97CC009D1892CF1382103F003B"},
+            {BiosAndFirmwareDupDemoFile, "C1FA27800F21450CC7F27FFFBF741E03564EBD97CC009D1892CF1382103F003B"},
             {DupDemoFile, "334A13D842561124FF903261E7933689B6F30B1AD4A4A6A7948C76C656BEB5E7"}
         };
 
@@ -45,13 +45,13 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
             ConfigValue<string> demoResourceLocation = CFG.DemoModeResourceLocation;
 
-            if (!IsValidDemoCabLocation((string) demoResourceLocation))
+            if (!IsValidDemoCabLocation(demoResourceLocation))
             {
                 Logger.Debug($"Demo Mode: Did not get a valid demo DUP resource location: {demoResourceLocation}");
                 return string.Empty;
             }
 
-            RemoteFile.ExtractAllFilesFromCab((string) demoResourceLocation, ExtractLocation, null, null);
+            RemoteFile.ExtractAllFilesFromCab(demoResourceLocation, ExtractLocation, null, null);
 
             // This step only checks that the files exist. Their hashes are checked later, in
             // IsValidDemoDup.
@@ -104,7 +104,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
             if (string.IsNullOrWhiteSpace(demoResourceLocation))
             {
-                Logger.Error($"Demo Mode: Demo Resource Location cannot be blank.");
+                Logger.Error("Demo Mode: Demo Resource Location cannot be blank.");
                 return false;
             }
 
@@ -137,7 +137,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
             // file.
             string demoDupFileName = (dupCategory == TorritixUpdateSeverity.Category.Bios ||
                                       dupCategory == TorritixUpdateSeverity.Category.Firmware)
-                ? BiosAndDriverDupDemoFile
+                ? BiosAndFirmwareDupDemoFile
                 : DupDemoFile;
 
             return Path.Combine(ExtractLocation, demoDupFileName);
