@@ -215,11 +215,11 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
                 }
             }
 
-            var list = removalUpdateList.Select(x => x.SoftwareComponent.ReleaseID).ToList();
+            var removalReleaseIds = removalUpdateList.Select(x => x.SoftwareComponent.ReleaseID).ToList();
             // Except compares by ComponentInfo equality, so any item equal to a removed one is
             // also dropped.
             var retList = updateComponents.Except(removalUpdateList).ToList();
-            DupCatalogAnalyzer.RemoveNodesStartingAtRoot(retList, list);
+            DupCatalogAnalyzer.RemoveNodesStartingAtRoot(retList, removalReleaseIds);
             return retList;
         }
 
